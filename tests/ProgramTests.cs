@@ -1,8 +1,10 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using System.Xml;
 using Xunit;
 
 // Both programs share the common application data folder and the event log setting.
@@ -94,7 +96,7 @@ namespace Tests {
 
         [Fact]
         public void LogCreatorSkipsAnExistingSource() {
-            System.Diagnostics.EventLog.CreateEventSource("Existing", "Other");
+            EventLog.CreateEventSource("Existing", "Other");
 
             Assert.Equal(0, LogCreator("<log><source>Existing</source><source>New</source></log>"));
             Assert.False(Registered("Application", "Existing"));
@@ -105,6 +107,27 @@ namespace Tests {
         public void LogCreatorLogsAnErrorUnderTheAppname() {
             Assert.Equal(1, LogCreator("<log appname=\"Setup Tool\"><source></source></log>"));
             Assert.Contains(Directory.GetFiles(Path.Combine(eventLog, "Application"), "*.log"), entry => File.ReadAllText(entry).Contains("Source: Setup Tool"));
+        }
+
+        [Fact]
+        public void LogCreatorRegistersTheEmbeddedConfigurationInItsOwnProcess() {
+            Assembly program = typeof(Ixdalia.Installation.ProgramType).Assembly;
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + program.Location + "\" 2") { UseShellExecute = false };
+            start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + eventLog;
+            using (Process process = Process.Start(start)) {
+                bool exited = process.WaitForExit(60000);
+                if (!exited)
+                    process.Kill();
+                Assert.True(exited, "LogCreator 2 showed a box or hung");
+            }
+
+            XmlDocument configuration = new XmlDocument();
+            configuration.Load(program.GetManifestResourceStream("Ixdalia.Installation.SED.xml"));
+            XmlNodeList sources = configuration.SelectNodes("//log/source");
+            Assert.NotEmpty(sources);
+            foreach (XmlNode source in sources)
+                Assert.True(Registered("Application", source.InnerText));
+            Assert.Empty(Directory.GetFiles(Path.Combine(eventLog, "Application"), "*.log"));
         }
     }
 }
