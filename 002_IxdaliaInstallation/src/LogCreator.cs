@@ -57,9 +57,14 @@ namespace Ixdalia.Installation {
                     Assembly thisExe = System.Reflection.Assembly.GetEntryAssembly();
                     // The configuration is read from a resource compiled into the running
                     // executable, and any second argument is ignored.
-                    Stream configStream = thisExe.GetManifestResourceStream("Ixdalia.Installation.SED.xml");
-                    doc.Load(configStream);
+                    using (Stream configStream = thisExe.GetManifestResourceStream("Ixdalia.Installation.SED.xml")) {
+                        doc.Load(configStream);
+                    }
                 } else {
+                    if (args.Length < 2) {
+                        MessageBox.Show("LogCreator: no config file specified!", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
+                        return;
+                    }
                     FileInfo fileInfo = new FileInfo(args[1]);
                     if (!fileInfo.Exists) {
                         MessageBox.Show("Specified config-file, " + args[1] + ", was not found.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
