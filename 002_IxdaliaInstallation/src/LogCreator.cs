@@ -10,7 +10,6 @@ using System;
 using System.Windows.Forms;
 using System.IO;
 using System.Xml;
-using System.Resources;
 using System.Reflection;
 using System.Diagnostics;
 
@@ -43,7 +42,7 @@ namespace Ixdalia.Installation {
 
             // This default name is used for error reporting until an appname attribute is read, so
             // errors raised earlier are logged under it.
-            string APPLICATIONNAME = "Ixdalia LogCreator";
+            string applicationName = "Ixdalia LogCreator";
             XmlDocument doc = null;
 
             try {
@@ -81,7 +80,7 @@ namespace Ixdalia.Installation {
                 // If the document has no log element, SelectSingleNode returns null and the
                 // attribute access throws into the outer catch.
                 if (doc.SelectSingleNode("//log").Attributes["appname"] != null) {
-                    APPLICATIONNAME = doc.SelectSingleNode("//log").Attributes["appname"].Value;
+                    applicationName = doc.SelectSingleNode("//log").Attributes["appname"].Value;
                 }
 
                 foreach (XmlNode source in sourceNodes) {    //loop through all sources
@@ -91,13 +90,13 @@ namespace Ixdalia.Installation {
                         if (!EventLog.SourceExists(source.InnerText))
                             EventLog.CreateEventSource(source.InnerText, /* logName */ null);
                     } catch (Exception ex) {
-                        LogError(ex.ToString(), APPLICATIONNAME);
+                        LogError(ex.ToString(), applicationName);
                         MessageBox.Show("LogCreator: failed to create log! See the application log.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
                     }
                 }
 
             } catch (Exception ex) {
-                LogError(ex.ToString(), APPLICATIONNAME);
+                LogError(ex.ToString(), applicationName);
                 MessageBox.Show("LogCreator: failed to read XML configuration file! See the application log.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
             }
         }
